@@ -7,78 +7,8 @@ using UnityEngine;
 
 namespace TombstoneFix
 {
-    [BepInPlugin("com.vellero.tombstonefix", "TombstoneTakeAllFix", "1.0.3")]
-    public class Plugin : BaseUnityPlugin
+    public partial class Plugin
     {
-        private void Awake()
-        {
-            var harmony = new Harmony("com.vellero.tombstonefix");
-            // PatchAll(typeof(Plugin)) applies only the attribute-based patches in this class. The
-            // other mod's hooks are patched by hand below because its types may be absent.
-            harmony.PatchAll(typeof(Plugin));
-            
-            // Dynamically and safely look up and patch conflicting Favoriting/AutoEquip mods
-            // using Reflection within a try-catch block so they are completely ignored if absent!
-            try
-            {
-                // TypeByName gives null when the other mod is not loaded, so each hook is skipped
-                // without error. The '+' marks a nested type.
-                var targetAzuType = AccessTools.TypeByName("AzuEPI.Game.Patches.TombstonePatches+AutoEquipAfterTombstoneGrab");
-                if (targetAzuType != null)
-                {
-                    var targetMethod = AccessTools.Method(targetAzuType, "Postfix");
-                    if (targetMethod != null)
-                    {
-                        var prefixMethod = AccessTools.Method(typeof(Plugin), nameof(AutoEquipAfterTombstoneGrab_Prefix));
-                        harmony.Patch(targetMethod, prefix: new HarmonyMethod(prefixMethod));
-                        Logger.LogInfo("Successfully hooked AzuEPI AutoEquipAfterTombstoneGrab to protect friend tombstones.");
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                Logger.LogWarning("Could not hook AzuEPI AutoEquip: " + ex.Message);
-            }
-
-            // Kept separate from the block above so a failure in one hook does not stop the other.
-            try
-            {
-                var azuFavModType = AccessTools.TypeByName("AzuEPI.Game.Favoriting.FavoritingMode");
-                if (azuFavModType != null)
-                {
-                    var targetMethod = AccessTools.Method(azuFavModType, "IsExternalFavoritingModLoaded");
-                    if (targetMethod != null)
-                    {
-                        var prefixMethod = AccessTools.Method(typeof(Plugin), nameof(AzuEPI_IsExternalFavoritingModLoaded_Prefix));
-                        harmony.Patch(targetMethod, prefix: new HarmonyMethod(prefixMethod));
-                        Logger.LogInfo("Successfully hooked AzuEPI IsExternalFavoritingModLoaded to delegate favoriting to OttoStash.");
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                Logger.LogWarning("Could not hook AzuEPI FavoritingMode: " + ex.Message);
-            }
-
-            Logger.LogInfo("TombstoneTakeAllFix v1.0.3 loaded successfully.");
-        }
-
-        // =================== CONFLICT PATCHES ===================
-
-        // Delegates favoriting calculation to OttoStash if it is loaded
-        public static bool AzuEPI_IsExternalFavoritingModLoaded_Prefix(ref bool __result)
-        {
-            // PluginInfos is keyed by plugin GUID, so this checks for that exact GUID.
-            if (Chainloader.PluginInfos != null && Chainloader.PluginInfos.ContainsKey("potto007.OttoStash"))
-            {
-                // The prefix reports an external favouriting mod as loaded. Returning false skips
-                // the original method, so the hooked mod leaves favouriting to the other one.
-                __result = true; // Ignore AzuEPI, delegate favoriting to OttoStash
-                return false; // block AzuEPI's IsExternalFavoritingModLoaded from running
-            }
-            return true; // run normally if OttoStash is not loaded
-        }
-
         // Helper method to check if the current local player is the owner
         private static bool CheckIsOwner(TombStone ts)
         {
@@ -87,22 +17,6 @@ namespace TombstoneFix
             // foreign-marker path is the fallback.
             try { return Traverse.Create(ts).Method("IsOwner").GetValue<bool>(); } catch { }
             return false;
-        }
-
-        // 1. Prevent AzuEPI auto-equip clearing equipped flags on other players' friend tombstones
-        public static bool AutoEquipAfterTombstoneGrab_Prefix(TombStone __instance)
-        {
-            if (__instance != null)
-            {
-                // Block auto-equip on someone else's tombstone
-                if (!CheckIsOwner(__instance))
-                {
-                    // Returning false skips the other mod's postfix, so it does not auto-equip
-                    // items from a foreign marker.
-                    return false;
-                }
-            }
-            return true;
         }
 
         // 2. Override EasyFitInInventory so friends are always treated as not easy-fit
@@ -222,7 +136,7 @@ namespace TombstoneFix
                 if (backpack == null || sourceInv == null) return;
 
                 // Release any currently held drag item
-                Traverse.Create(gui).Method("SetupDragItem", null, null, 1).GetValue();
+                Traverse.Create(gui).Method("SetupDragItem", new Type[] { typeof(ItemDrop.ItemData), typeof(Inventory), typeof(int) }, new object[] { null, null, 1 }).GetValue();
 
                 // Copies the list because RemoveItem changes the source inventory while this loop
                 // walks it.
@@ -315,25 +229,6 @@ namespace TombstoneFix
             {
                 ZLog.LogError("TombstoneTakeAllFix: Error in TakeAllFromForeignTombstone: " + ex);
             }
-        }
-
-        private static Vector2i FindFirstFreeBackpackSlot(Inventory inv, int width, int maxRows)
-        {
-            // Only rows below maxRows are searched, and never past the real inventory height.
-            // Slots are scanned row by row, left to right.
-            int height = Math.Min(inv.GetHeight(), maxRows);
-            for (int y = 0; y < height; y++)
-            {
-                for (int x = 0; x < width; x++)
-                {
-                    if (inv.GetItemAt(x, y) == null)
-                    {
-                        return new Vector2i(x, y);
-                    }
-                }
-            }
-            // (-1, -1) means no free slot. Callers test x >= 0.
-            return new Vector2i(-1, -1);
         }
     }
 }

@@ -9,7 +9,7 @@ using UnityEngine;
 namespace TombstoneFix
 {
     [BepInPlugin("com.vellero.tombstonefix", "TombstoneTakeAllFix", "1.2.8")]
-    public class Plugin : BaseUnityPlugin
+    public partial class Plugin : BaseUnityPlugin
     {
         private const string CINEMATIC_CUSTOM_DATA_KEY = "Citadel_SeenCinematics";
 
@@ -33,6 +33,7 @@ namespace TombstoneFix
             instance = this;
             Harmony harmony = new Harmony("com.vellero.tombstonefix");
             harmony.PatchAll(typeof(Plugin));
+            harmony.PatchAll(typeof(Player_Load_Guard));
 
             try
             {
@@ -1472,6 +1473,7 @@ namespace TombstoneFix
                             else if (!isUnlocked)
                             {
                                 args.Context.AddString("[ ] " + sc.Video + " - " + sc.Description + " (Locked: requires '" + sc.ReqGlobalKey + "')");
+                                foundNext = true; // sleep stops at the first unwatched scene, so none after it is next
                             }
                             else
                             {

@@ -1,0 +1,66 @@
+// Stand-in for the mod loader (BepInEx): the plugin base class, its attribute, its logger and the
+// table of loaded plugins. The host (example/) does the loading itself.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class BepInPlugin : Attribute
+    {
+        public string GUID { get; }
+        public string Name { get; }
+        public string Version { get; }
+
+        public BepInPlugin(string guid, string name, string version)
+        {
+            GUID = guid;
+            Name = name;
+            Version = version;
+        }
+    }
+
+    public class PluginInfo
+    {
+        public BepInPlugin Metadata;
+        public BaseUnityPlugin Instance;
+    }
+
+    public abstract class BaseUnityPlugin : MonoBehaviour
+    {
+        protected Logging.ManualLogSource Logger { get; }
+
+        protected BaseUnityPlugin()
+        {
+            BepInPlugin meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
+            Logger = new Logging.ManualLogSource(meta != null ? meta.Name : GetType().Name);
+        }
+    }
+}
+
+namespace BepInEx.Logging
+{
+    public class ManualLogSource
+    {
+        public string SourceName { get; }
+
+        public ManualLogSource(string sourceName)
+        {
+            SourceName = sourceName;
+        }
+
+        public void LogInfo(object data) => Console.WriteLine("[Info   :" + SourceName + "] " + data);
+
+        public void LogWarning(object data) => Console.WriteLine("[Warning:" + SourceName + "] " + data);
+    }
+}
+
+namespace BepInEx.Bootstrap
+{
+    public static class Chainloader
+    {
+        // Keyed by plugin GUID.
+        public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
+    }
+}
