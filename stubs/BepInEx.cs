@@ -11,13 +11,11 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
 
         public BepInPlugin(string guid, string name, string version)
         {
             GUID = guid;
             Name = name;
-            Version = version;
         }
     }
 
@@ -43,16 +41,16 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
+        private readonly string m_sourceName;
 
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            m_sourceName = sourceName;
         }
 
-        public void LogInfo(object data) => Console.WriteLine("[Info   :" + SourceName + "] " + data);
+        public void LogInfo(object data) => Console.WriteLine("[Info   :" + m_sourceName + "] " + data);
 
-        public void LogWarning(object data) => Console.WriteLine("[Warning:" + SourceName + "] " + data);
+        public void LogWarning(object data) => Console.WriteLine("[Warning:" + m_sourceName + "] " + data);
     }
 }
 

@@ -446,7 +446,7 @@ public class Inventory
     {
         foreach (ItemDrop.ItemData item in fromInventory.GetAllItems().ToArray())
         {
-            if (AddItem(item) || item.m_stack == 0) fromInventory.RemoveItem(item);
+            if (AddItem(item)) fromInventory.RemoveItem(item);
         }
     }
 
@@ -802,12 +802,9 @@ public class Terminal
     private static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
     public readonly List<string> m_chatBuffer = new List<string>();
 
+    // The game's own commands are not rebuilt here.
     public static void InitTerminal()
     {
-        new ConsoleCommand("help", "List the commands", args =>
-        {
-            foreach (ConsoleCommand command in commands.Values) args.Context.AddString(command.Command + " - " + command.Description);
-        });
     }
 
     public void AddString(string text)
@@ -844,14 +841,10 @@ public class Terminal
 
     public class ConsoleCommand
     {
-        public string Command;
-        public string Description;
         private readonly ConsoleEvent action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Command = command;
-            Description = description;
             this.action = action;
             commands[command.ToLowerInvariant()] = this;
         }
