@@ -42,9 +42,8 @@ namespace Example
         private static void Load<T>() where T : BaseUnityPlugin, new()
         {
             BepInPlugin metadata = (BepInPlugin)Attribute.GetCustomAttribute(typeof(T), typeof(BepInPlugin));
-            PluginInfo info = new PluginInfo { Metadata = metadata };
-            Chainloader.PluginInfos[metadata.GUID] = info;
-            info.Instance = new GameObject(metadata.Name).AddComponent<T>();
+            Chainloader.PluginInfos[metadata.GUID] = new PluginInfo();
+            new GameObject(metadata.Name).AddComponent<T>();
         }
 
         public static void Main()

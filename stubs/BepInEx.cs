@@ -21,8 +21,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata;
-        public BaseUnityPlugin Instance;
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour

@@ -261,7 +261,6 @@ public class Player : Humanoid
     public bool m_teleporting;
     public readonly HashSet<string> m_knownRecipes = new HashSet<string>();
     public readonly List<string> m_statusEffects = new List<string>();
-    public string m_lastMessage;
 
     public long GetPlayerID() => m_playerID;
 
@@ -275,7 +274,10 @@ public class Player : Humanoid
 
     public void AttachStop() => m_attached = false;
 
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) => m_lastMessage = msg;
+    // The HUD is not drawn here.
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+    }
 
     // Learns every piece of the build tools in the inventory.
     public void UpdateKnownRecipesList()
@@ -386,7 +388,6 @@ public class Inventory
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     private readonly int m_width;
     private readonly int m_height;
-    public Action m_onChanged;
 
     public Inventory(int width, int height)
     {
@@ -461,7 +462,10 @@ public class Inventory
         }
     }
 
-    private void Changed() => m_onChanged?.Invoke();
+    // The game recounts the weight and redraws the grid here; nothing is drawn here.
+    private void Changed()
+    {
+    }
 }
 
 // --- Tombstones ---
@@ -521,8 +525,6 @@ public class InventoryGui
     private Container m_currentContainer;
     private bool m_visible;
     public ItemDrop.ItemData m_dragItem;
-    public Inventory m_dragInventory;
-    public int m_dragAmount;
 
     public InventoryGui()
     {
@@ -550,8 +552,6 @@ public class InventoryGui
     public void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
     {
         m_dragItem = item;
-        m_dragInventory = inventory;
-        m_dragAmount = amount;
     }
 
     // The Take All button: asks the server, which grants it here at once.
@@ -567,11 +567,9 @@ public class InventoryGui
 
 public class FejdStartup : MonoBehaviour
 {
-    public static FejdStartup instance;
-
+    // The main menu's own set-up is not rebuilt here.
     private void Awake()
     {
-        instance = this;
     }
 }
 
@@ -654,11 +652,13 @@ public class Fish : MonoBehaviour
 public class Projectile : MonoBehaviour
 {
     private Character m_owner;
-    public Collider m_hit;
 
     public void Setup(Character owner) => m_owner = owner;
 
-    public void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal) => m_hit = collider;
+    // The projectile's own damage and effects are not rebuilt here.
+    public void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)
+    {
+    }
 }
 
 public class FishingFloat : MonoBehaviour

@@ -89,15 +89,8 @@ namespace UnityEngine
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
 
-        public T GetComponentInParent<T>()
-        {
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                T found = t.gameObject.GetComponent<T>();
-                if (found != null) return found;
-            }
-            return default;
-        }
+        // Objects have no parents here, so this looks at the object itself.
+        public T GetComponentInParent<T>() => gameObject.GetComponent<T>();
 
         internal Component Clone() => (Component)MemberwiseClone();
 
@@ -120,7 +113,6 @@ namespace UnityEngine
     {
         public Vector3 position;
         public Quaternion rotation = Quaternion.identity;
-        public Transform parent;
 
         public Vector3 forward => rotation * Vector3.forward;
     }
