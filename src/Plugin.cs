@@ -1015,8 +1015,9 @@ namespace TombstoneFix
                 var fish = collider.GetComponentInParent<Fish>();
                 if (fish != null)
                 {
-                    var player = _fProjectileOwner != null ? _fProjectileOwner.GetValue(__instance) as Player : null;
-                    if (player == null) player = Player.m_localPlayer;
+                    var owner = _fProjectileOwner != null ? _fProjectileOwner.GetValue(__instance) : null;
+                    var player = owner as Player;
+                    if (owner == null) player = Player.m_localPlayer;
                     if (player != null)
                     {
                         // Resolve the catch locally right away
@@ -1518,7 +1519,10 @@ namespace TombstoneFix
         }
 
         // --- Bed Trap Relief ---
-        // Allow the local player to leave an attached spot (e.g. a bed) with a jump, use or movement key.
+        // Allow the local player to leave a spot attached to before this frame (e.g. a bed) with a jump,
+        // use or movement key; at a ship's helm the movement keys steer.
+        private static bool _bedTrapWasAttached;
+
         [HarmonyPatch(typeof(Player), "Update")]
         [HarmonyPostfix]
         public static void Player_Update_BedTrapRelief_Postfix(Player __instance)
@@ -1526,15 +1530,15 @@ namespace TombstoneFix
             try
             {
                 if (__instance == null || __instance != Player.m_localPlayer) return;
-                if (__instance.IsAttached())
+                if (__instance.IsAttached() && _bedTrapWasAttached)
                 {
                     bool jumpKey = false;
                     try
                     {
                         if (ZInput.GetButtonDown("Jump") || ZInput.GetButtonDown("Use") || 
                             Input.GetKeyDown(KeyCode.Space) || Input.GetKeyDown(KeyCode.E) ||
-                            Input.GetKeyDown(KeyCode.W) || Input.GetKeyDown(KeyCode.A) ||
-                            Input.GetKeyDown(KeyCode.S) || Input.GetKeyDown(KeyCode.D))
+                            (!__instance.IsAttachedToShip() && (Input.GetKeyDown(KeyCode.W) || Input.GetKeyDown(KeyCode.A) ||
+                            Input.GetKeyDown(KeyCode.S) || Input.GetKeyDown(KeyCode.D))))
                         {
                             jumpKey = true;
                         }
@@ -1554,6 +1558,7 @@ namespace TombstoneFix
                         __instance.transform.position += Vector3.up * 0.45f + __instance.transform.forward * 0.5f;
                     }
                 }
+                _bedTrapWasAttached = __instance.IsAttached();
             }
             catch { }
         }

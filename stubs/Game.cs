@@ -258,6 +258,7 @@ public class Player : Humanoid
     public string m_playerName = "";
     public Heightmap.Biome m_currentBiome = Heightmap.Biome.Meadows;
     public bool m_attached;
+    public bool m_attachedToShip;
     public bool m_teleporting;
     public readonly HashSet<string> m_knownRecipes = new HashSet<string>();
     public readonly List<string> m_statusEffects = new List<string>();
@@ -271,6 +272,8 @@ public class Player : Humanoid
     public Heightmap.Biome GetCurrentBiome() => m_currentBiome;
 
     public bool IsAttached() => m_attached;
+
+    public bool IsAttachedToShip() => m_attached && m_attachedToShip;
 
     public void AttachStop() => m_attached = false;
 

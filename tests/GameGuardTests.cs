@@ -102,5 +102,29 @@ namespace Tests
             Assert.Equal(0.45f, player.transform.position.y, 3);
             Assert.Equal(0f, player.transform.position.z, 3);
         }
+
+        [Fact]
+        public void BedTrap_UseThatAttachesAndSteeringAtTheHelmKeepPlayerAttached()
+        {
+            Player player = NewLocalPlayer();
+            player.Update();
+            try
+            {
+                // Use pressed on a bed: the game attaches the player in this frame's update.
+                Input.keysDown.Add(KeyCode.E);
+                player.m_attached = true;
+                player.Update();
+                Assert.True(player.IsAttached());
+
+                Input.keysDown.Clear();
+                player.m_attachedToShip = true;
+                player.Update();
+                Input.keysDown.Add(KeyCode.W);
+                player.Update();
+                Assert.True(player.IsAttached());
+                Assert.Equal(0f, player.transform.position.y);
+            }
+            finally { Input.keysDown.Clear(); }
+        }
     }
 }
