@@ -1,5 +1,3 @@
-using BepInEx;
-using BepInEx.Bootstrap;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
@@ -19,7 +17,7 @@ namespace TombstoneFix
             return false;
         }
 
-        // 2. Override EasyFitInInventory so friends are always treated as not easy-fit
+        // Override EasyFitInInventory so friends are always treated as not easy-fit
         [HarmonyPatch(typeof(TombStone), "EasyFitInInventory")]
         [HarmonyPrefix]
         public static bool TombStone_EasyFitInInventory_Prefix(TombStone __instance, ref bool __result)
@@ -37,7 +35,7 @@ namespace TombstoneFix
             return true;
         }
 
-        // 3. Block TombStone.OnTakeAllSuccess for non-owners (prevent immediate destruction)
+        // Block TombStone.OnTakeAllSuccess for non-owners (prevent immediate destruction)
         [HarmonyPatch(typeof(TombStone), "OnTakeAllSuccess")]
         [HarmonyPrefix]
         public static bool TombStone_OnTakeAllSuccess_Prefix(TombStone __instance)
@@ -54,7 +52,7 @@ namespace TombstoneFix
             return true;
         }
 
-        // 4. Patch Container.RPC_TakeAllResponse to clear AzuEPI's auto-equip flags!
+        // Patch Container.RPC_TakeAllResponse to clear AzuEPI's auto-equip flags!
         [HarmonyPatch(typeof(Container), "RPC_TakeAllResponse")]
         [HarmonyPrefix]
         public static void Container_RPC_TakeAllResponse_Prefix(Container __instance, bool granted)
