@@ -55,7 +55,7 @@ namespace TombstoneFix
         // Patch Container.RPC_TakeAllResponse to clear AzuEPI's auto-equip flags!
         [HarmonyPatch(typeof(Container), "RPC_TakeAllResponse")]
         [HarmonyPrefix]
-        public static void Container_RPC_TakeAllResponse_Prefix(Container __instance, bool granted)
+        public static void Container_RPC_TakeAllResponse_ForeignFlags_Prefix(Container __instance, bool granted)
         {
             // Acts only when the take-all was granted. A denied request leaves item flags
             // untouched.

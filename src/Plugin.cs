@@ -344,9 +344,9 @@ namespace TombstoneFix
             if (player == null)
                 return true;
 
-            Inventory container = __instance.GetInventory();
+            Inventory tombInv = __instance.GetInventory();
             Inventory playerInv = player.GetInventory();
-            if (container == null || playerInv == null)
+            if (tombInv == null || playerInv == null)
                 return true;
 
             bool isOwner = false;
@@ -355,14 +355,14 @@ namespace TombstoneFix
 
             try
             {
-                SmartLootTombstone(ts, __instance, container, playerInv, player, isOwner);
+                SmartLootTombstone(ts, __instance, tombInv, playerInv, player, isOwner);
             }
             catch (Exception ex)
             {
                 Debug.LogError("TombstoneTakeAllFix: Error in SmartLootTombstone: " + ex);
-                try { playerInv.MoveAll(container); }
+                try { playerInv.MoveAll(tombInv); }
                 catch (Exception e2) { Debug.LogError("TombstoneTakeAllFix: Fallback MoveAll failed: " + e2); }
-                if (container.NrOfItems() > 0 && InventoryGui.instance != null)
+                if (tombInv.NrOfItems() > 0 && InventoryGui.instance != null)
                 {
                     InventoryGui.instance.Show(__instance, 1);
                 }
@@ -401,11 +401,11 @@ namespace TombstoneFix
                         if (item == null) continue;
 
                         Vector2i pos = item.m_gridPos;
-                        bool posInQuickUseRow = (pos.x >= 0 && pos.x < pWidth && pos.y >= 0 && pos.y < pHeight);
+                        bool posInPlayerGrid = (pos.x >= 0 && pos.x < pWidth && pos.y >= 0 && pos.y < pHeight);
 
                         try
                         {
-                            if (posInQuickUseRow && playerInv.GetItemAt(pos.x, pos.y) == null)
+                            if (posInPlayerGrid && playerInv.GetItemAt(pos.x, pos.y) == null)
                             {
                                 if (playerInv.AddItem(item, pos))
                                 {
@@ -705,12 +705,12 @@ namespace TombstoneFix
             if (__instance == null) return false;
             try
             {
-                var m_pieceButtons = Traverse.Create(__instance).Field("m_pieceButtons").GetValue() as System.Collections.IList;
-                if (m_pieceButtons != null)
+                var pieceButtons = Traverse.Create(__instance).Field("m_pieceButtons").GetValue() as System.Collections.IList;
+                if (pieceButtons != null)
                 {
-                    for (int i = 0; i < m_pieceButtons.Count; i++)
+                    for (int i = 0; i < pieceButtons.Count; i++)
                     {
-                        var button = m_pieceButtons[i];
+                        var button = pieceButtons[i];
                         if (button == null) continue;
                         var piece = Traverse.Create(button).Property("Piece").GetValue<Piece>();
                         if (piece == null || piece.gameObject == null) continue;
@@ -732,12 +732,12 @@ namespace TombstoneFix
             if (__instance == null) return false;
             try
             {
-                var m_pieceButtons = Traverse.Create(__instance).Field("m_pieceButtons").GetValue() as System.Collections.IList;
-                if (m_pieceButtons != null)
+                var pieceButtons = Traverse.Create(__instance).Field("m_pieceButtons").GetValue() as System.Collections.IList;
+                if (pieceButtons != null)
                 {
-                    for (int i = 0; i < m_pieceButtons.Count; i++)
+                    for (int i = 0; i < pieceButtons.Count; i++)
                     {
-                        var button = m_pieceButtons[i];
+                        var button = pieceButtons[i];
                         if (button == null) continue;
                         var piece = Traverse.Create(button).Property("Piece").GetValue<Piece>();
                         if (piece == null || piece.gameObject == null) continue;
@@ -904,7 +904,7 @@ namespace TombstoneFix
         private static readonly Dictionary<ZDOID, float> _spawnedFishTracker = new Dictionary<ZDOID, float>();
 
         private static readonly System.Reflection.FieldInfo _fProjectileOwner = AccessTools.Field(typeof(Projectile), "m_owner");
-        private static readonly System.Reflection.MethodInfo _mFindFloatOwner = AccessTools.Method(typeof(FishingFloat), "FindFloat", new Type[] { typeof(Character) });
+        private static readonly System.Reflection.MethodInfo _mFindFloat = AccessTools.Method(typeof(FishingFloat), "FindFloat", new Type[] { typeof(Character) });
 
         private static bool IsFishingGear(ItemDrop.ItemData item)
         {
@@ -942,9 +942,9 @@ namespace TombstoneFix
             }
             try
             {
-                if (_mFindFloatOwner != null)
+                if (_mFindFloat != null)
                 {
-                    object result = _mFindFloatOwner.Invoke(null, new object[] { player });
+                    object result = _mFindFloat.Invoke(null, new object[] { player });
                     if (result != null) return true;
                 }
             }
@@ -1531,7 +1531,7 @@ namespace TombstoneFix
                 if (__instance == null || __instance != Player.m_localPlayer) return;
                 if (__instance.IsAttached() && _bedTrapWasAttached)
                 {
-                    bool jumpKey = false;
+                    bool releaseKey = false;
                     try
                     {
                         if (ZInput.GetButtonDown("Jump") || ZInput.GetButtonDown("Use") || 
@@ -1539,18 +1539,18 @@ namespace TombstoneFix
                             (!__instance.IsAttachedToShip() && (Input.GetKeyDown(KeyCode.W) || Input.GetKeyDown(KeyCode.A) ||
                             Input.GetKeyDown(KeyCode.S) || Input.GetKeyDown(KeyCode.D))))
                         {
-                            jumpKey = true;
+                            releaseKey = true;
                         }
                     }
                     catch
                     {
                         if (Input.GetKeyDown(KeyCode.Space) || Input.GetKeyDown(KeyCode.E))
                         {
-                            jumpKey = true;
+                            releaseKey = true;
                         }
                     }
 
-                    if (jumpKey)
+                    if (releaseKey)
                     {
                         __instance.AttachStop();
                         // Nudge player up/forward to clear bed collider
