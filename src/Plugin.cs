@@ -1303,8 +1303,7 @@ namespace TombstoneFix
         public static void SaveWatchedCinematics(Player player, HashSet<string> set)
         {
             if (player == null) return;
-            List<string> list = new List<string>(set);
-            string joined = string.Join(",", list.ToArray());
+            string joined = string.Join(",", set);
 
             // Save to custom data
             if (player.m_customData == null)
